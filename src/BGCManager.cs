@@ -1,0 +1,77 @@
+using System;
+using System.IO.Ports;
+using System.Linq;
+using System.Management;
+using System.Threading;
+
+namespace SimpleBGCProtocol
+{
+    /// <summary>
+    /// Finds the controller's adapter by matching serial port names to WMI port descriptions. The
+    /// result is reported only through DiscoverBGC.
+    /// </summary>
+    public class BGCManager
+    {
+        private bool _BGCFound;
+        public string CurrentBGCPortName { get; set; }
+
+        /// <summary>
+        /// Blocks the caller for about one second. The adapter must be seen on two scans one second
+        /// apart. If it is not, the method returns with no event and CurrentBGCPortName unchanged.
+        /// </summary>
+        public void StartToScanBGC()
+        {
+            _BGCFound = false;
+            using (var str = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
+            {
+                var i = 1;
+                while (true)
+                {
+                    var strArray = SerialPort.GetPortNames();
+                    var enumerable = str.Get().Cast<ManagementBaseObject>();
+                    var enumerable3 =
+                        strArray.Join(enumerable, n => n, p => p["DeviceID"].ToString(),
+                            (n, p) => new {Name = n, Caption = p["Caption"].ToString()});
+                    // When several ports share the caption prefix, only the first match is taken.
+                    var current = enumerable3.FirstOrDefault(p => p.Caption.StartsWith("Silicon Labs"));
+                    if (current == null)
+                    {
+                        return;
+                    }
+
+                    if (i != 1)
+                    {
+                        try
+                        {
+                            CurrentBGCPortName = current.Name;
+                            _BGCFound = true;
+                            // The port name and _BGCFound are set before the event. Exceptions
+                            // from handlers are swallowed.
+                            DiscoverBGC?.Invoke(this, new DiscoverBGCEventArgs(CurrentBGCPortName));
+                        }
+                        catch (Exception)
+                        {
+                        }
+
+                        return;
+                    }
+
+                    Thread.Sleep(1000);
+                    i++;
+                }
+            }
+        }
+
+        public event EventHandler<DiscoverBGCEventArgs> DiscoverBGC;
+    }
+
+    public class DiscoverBGCEventArgs
+    {
+        public DiscoverBGCEventArgs(string bgcPortName)
+        {
+            BGCPortName = bgcPortName;
+        }
+
+        public string BGCPortName { get; set; }
+    }
+}
