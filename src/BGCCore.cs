@@ -2118,6 +2118,13 @@ namespace SimpleBGCProtocol
         private void AnalyzeRealtimeDataPacket(byte[] packet)
         {
             BGCProtocol.SBGC_cmd_realtime_data data = BGCProtocol.BytesToStruct<BGCProtocol.SBGC_cmd_realtime_data>(packet, 4, packet.Length - 5);
+            ActualAngle_Roll = (float)(data.ANGLE_ROLL * 0.02197265625);
+            ActualAngle_Pitch = (float)(data.ANGLE_PITCH * 0.02197265625);
+            ActualAngle_Yaw = (float)(data.ANGLE_YAW * 0.02197265625);
+            TargetAngle_Roll = (float)(data.RC_ANGLE_ROLL * 0.02197265625);
+            TargetAngle_Pitch = (float)(data.RC_ANGLE_PITCH * 0.02197265625);
+            TargetAngle_Yaw = (float)(data.RC_ANGLE_YAW * 0.02197265625);
+            CUR_Profile_ID = data.CUR_PROFILE;
         }
         #endregion
 
@@ -2607,7 +2614,7 @@ namespace SimpleBGCProtocol
         public async Task UseDefaults(BGCProtocol.SBGC_cmd_use_defaults usedefaults)
         {
             byte[] data = new byte[1] { usedefaults.PROFILE_ID };
-            await SendCommand(BGCProtocol.CMD_USE_DEFAULTS, data);
+            await SendCommand(BGCProtocol.CMD_USE_DEFAULT, data);
         }
 
         /// <summary>
@@ -2806,7 +2813,7 @@ namespace SimpleBGCProtocol
 
         public async Task TriggerPIN(BGCProtocol.SBGC_cmd_trigger_data triggerdata)
         {
-            byte[] data = new byte[0];
+            byte[] data = BGCProtocol.StructToBytes(triggerdata, 2);
             await SendCommand(BGCProtocol.CMD_TRIGGER_PIN, data);
         }
         public async Task MotorsON()
