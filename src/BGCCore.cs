@@ -2118,12 +2118,12 @@ namespace SimpleBGCProtocol
         private void AnalyzeRealtimeDataPacket(byte[] packet)
         {
             BGCProtocol.SBGC_cmd_realtime_data data = BGCProtocol.BytesToStruct<BGCProtocol.SBGC_cmd_realtime_data>(packet, 4, packet.Length - 5);
-            ActualAngle_Roll = (float)(data.ANGLE_ROLL * 0.02197265625);
-            ActualAngle_Pitch = (float)(data.ANGLE_PITCH * 0.02197265625);
-            ActualAngle_Yaw = (float)(data.ANGLE_YAW * 0.02197265625);
-            TargetAngle_Roll = (float)(data.RC_ANGLE_ROLL * 0.02197265625);
-            TargetAngle_Pitch = (float)(data.RC_ANGLE_PITCH * 0.02197265625);
-            TargetAngle_Yaw = (float)(data.RC_ANGLE_YAW * 0.02197265625);
+            ActualAngle_Roll = (float)BGCProtocol.ANGLE_TO_DEGREE(data.ANGLE_ROLL);
+            ActualAngle_Pitch = (float)BGCProtocol.ANGLE_TO_DEGREE(data.ANGLE_PITCH);
+            ActualAngle_Yaw = (float)BGCProtocol.ANGLE_TO_DEGREE(data.ANGLE_YAW);
+            TargetAngle_Roll = (float)BGCProtocol.ANGLE_TO_DEGREE(data.RC_ANGLE_ROLL);
+            TargetAngle_Pitch = (float)BGCProtocol.ANGLE_TO_DEGREE(data.RC_ANGLE_PITCH);
+            TargetAngle_Yaw = (float)BGCProtocol.ANGLE_TO_DEGREE(data.RC_ANGLE_YAW);
             CUR_Profile_ID = data.CUR_PROFILE;
         }
         #endregion

@@ -111,16 +111,6 @@ class Board
         Output.Flush();
     }
 
-    static bool ReadExactly(Stream input, byte[] buffer, int offset, int count)
-    {
-        while (count > 0)
-        {
-            var n = input.Read(buffer, offset, count);
-            if (n == 0)
-                return false;
-            offset += n;
-            count -= n;
-        }
-        return true;
-    }
+    static bool ReadExactly(Stream input, byte[] buffer, int offset, int count) =>
+        input.ReadAtLeast(buffer.AsSpan(offset, count), count, false) == count;
 }
