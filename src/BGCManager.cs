@@ -28,12 +28,14 @@ namespace SimpleBGCProtocol
                 while (true)
                 {
                     var strArray = SerialPort.GetPortNames();
-                    var enumerable = str.Get().Cast<ManagementBaseObject>();
+                    using var collection = str.Get();
+                    var enumerable = collection.Cast<ManagementBaseObject>().ToList();
                     var enumerable3 =
                         strArray.Join(enumerable, n => n, p => p["DeviceID"].ToString(),
                             (n, p) => new {Name = n, Caption = p["Caption"].ToString()});
                     // When several ports share the caption prefix, only the first match is taken.
                     var current = enumerable3.FirstOrDefault(p => p.Caption.StartsWith("Silicon Labs"));
+                    enumerable.ForEach(p => p.Dispose());
                     if (current == null)
                     {
                         return;

@@ -69,7 +69,7 @@ namespace SimpleBGCProtocol
         /// </summary>
         public int Read(byte[] buffer, int offset, int count)
         {
-            while (Available < count)
+            while (!IsOpen || Available < count)
             {
                 if (!IsOpen)
                 {
@@ -93,7 +93,7 @@ namespace SimpleBGCProtocol
 
         public async Task<int> ReadAsync(byte[] buffer, int offset, int count)
         {
-            while (Available < count)
+            while (!IsOpen || Available < count)
             {
                 if (!IsOpen)
                 {

@@ -173,7 +173,7 @@ public class SerialTests : IDisposable
     }
 
     [Fact]
-    public async Task HandlerExceptionEndsTheLoopAndFailedWriteIsReported()
+    public async Task HandlerExceptionEndsTheLoopAClosedPortReadsNothingAndFailedWriteIsReported()
     {
         string message = null;
         _core.MessageCreated += (s, e) => message = e.Message;
@@ -189,6 +189,9 @@ public class SerialTests : IDisposable
         connection.ExceptionThrown += (s, e) => reported = e.Exception;
         connection.Open();
         connection.Close();
+        Assert.Equal(0, connection.Read(new byte[1], 0, 1));
+        Assert.Equal(0, await connection.ReadAsync(new byte[1], 0, 1));
+        Assert.Null(reported);
         connection.Write(new byte[] {1}, 0, 1);
         Assert.IsType<InvalidOperationException>(reported);
     }

@@ -6,12 +6,13 @@
 // underscores as spaces.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : Component
     {
         private readonly Dictionary<string, object> _properties;
 
@@ -33,7 +34,7 @@ namespace System.Management
             _queryString = queryString;
         }
 
-        public ManagementBaseObject[] Get()
+        public ManagementObjectCollection Get()
         {
             if (!_queryString.EndsWith("WIN32_SerialPort", StringComparison.OrdinalIgnoreCase))
             {
@@ -41,9 +42,9 @@ namespace System.Management
             }
             if (!Directory.Exists(ByIdFolder))
             {
-                return new ManagementBaseObject[0];
+                return new ManagementObjectCollection(new ManagementBaseObject[0]);
             }
-            return Directory.GetFiles(ByIdFolder).Select(link =>
+            return new ManagementObjectCollection(Directory.GetFiles(ByIdFolder).Select(link =>
             {
                 var name = Path.GetFileName(link);
                 var caption = (name.StartsWith("usb-") ? name.Substring(4) : name).Replace('_', ' ');
@@ -52,7 +53,18 @@ namespace System.Management
                     {"DeviceID", File.ResolveLinkTarget(link, true)?.FullName ?? link},
                     {"Caption", caption}
                 });
-            }).ToArray();
+            }));
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+    {
+        public ManagementObjectCollection(IEnumerable<ManagementBaseObject> objects) : base(objects)
+        {
         }
 
         public void Dispose()
