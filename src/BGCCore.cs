@@ -2239,21 +2239,21 @@ namespace SimpleBGCProtocol
         }
 
         /// <summary>
-        /// The multipliers scale the raw integers from the board. 0.02197265625 equals 360/16384
-        /// exactly, so a raw angle of 4096 becomes 90.0 and -2048 becomes -45.0. A raw speed of
-        /// 1000 becomes about 122.07.
+        /// ANGLE_TO_DEGREE scales the raw angles by 360/16384, so a raw angle of 4096 becomes 90.0
+        /// and -2048 becomes -45.0. The speed multiplier turns a raw speed of 1000 into about
+        /// 122.07.
         /// </summary>
         private void AnalyzeGetAnglesPacket(byte[] packet)
         {
             BGCProtocol.SBGC_cmd_get_angles getAngles = BGCProtocol.BytesToStruct<BGCProtocol.SBGC_cmd_get_angles>(packet, 4, packet.Length - 5);
             // Each setter raises PropertyChanged only when the new float differs exactly from the
             // old one, so any change in the raw value produces an event.
-            ActualAngle_Roll = (float)(getAngles.ROLL_ANGLE * 0.02197265625);
-            ActualAngle_Pitch = (float)(getAngles.PITCH_ANGLE * 0.02197265625);
-            ActualAngle_Yaw = (float)(getAngles.YAW_ANGLE * 0.02197265625);
-            TargetAngle_Roll = (float)(getAngles.ROLL_RC_ANGLE * 0.02197265625);
-            TargetAngle_Pitch = (float)(getAngles.PITCH_RC_ANGLE * 0.02197265625);
-            TargetAngle_Yaw = (float)(getAngles.YAW_RC_ANGLE * 0.02197265625);
+            ActualAngle_Roll = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.ROLL_ANGLE);
+            ActualAngle_Pitch = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.PITCH_ANGLE);
+            ActualAngle_Yaw = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.YAW_ANGLE);
+            TargetAngle_Roll = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.ROLL_RC_ANGLE);
+            TargetAngle_Pitch = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.PITCH_RC_ANGLE);
+            TargetAngle_Yaw = (float)BGCProtocol.ANGLE_TO_DEGREE(getAngles.YAW_RC_ANGLE);
             TargetSpeed_Roll = (float)(getAngles.ROLL_RC_SPEED * 0.1220740379);
             TargetSpeed_Pitch = (float)(getAngles.PITCH_RC_SPEED * 0.1220740379);
             TargetSpeed_Yaw = (float)(getAngles.YAW_RC_SPEED * 0.1220740379);
@@ -2461,7 +2461,7 @@ namespace SimpleBGCProtocol
                 // A first byte other than '>' ends this call with null. The read loop calls again
                 // at once, so stray bytes are skipped one per call until a start character turns
                 // up.
-                if (_readBuffer[0] == 0x3E) //'>'
+                if (_readBuffer[0] == BGCProtocol.SBGC_Character)
                 {
                     bytesRead = await Connection.ReadAsync(_readBuffer, 1, 3);
                     if (bytesRead == 0)
@@ -2530,7 +2530,7 @@ namespace SimpleBGCProtocol
                 for (int i = 0; i < data.Length; i++)
                     bodySum += data[i];
                 byte[] buffer = new byte[4 + data.Length + 1];
-                buffer[0] = 0x3E;
+                buffer[0] = BGCProtocol.SBGC_Character;
                 buffer[1] = cmdid;
                 // The length field is a single byte, so a body must be at most 255 bytes long; the
                 // cast keeps only the low 8 bits of a longer length.
@@ -2556,7 +2556,7 @@ namespace SimpleBGCProtocol
                 // A frame with no body has length 0, so its header checksum equals the command id
                 // and its body checksum is 0, the sum of no bytes. Passing an empty array produces
                 // the same five bytes through the branch above.
-                byte[] buffer = new byte[5] { 0x3E, cmdid, 0, cmdid, 0 };
+                byte[] buffer = new byte[5] { BGCProtocol.SBGC_Character, cmdid, 0, cmdid, 0 };
                 if (IsConnected)
                     try
                     {
@@ -2632,13 +2632,13 @@ namespace SimpleBGCProtocol
         /// low bits, so values out of range wrap instead of failing. For example, (byte)300 is 44,
         /// (byte)-1 is 255, and (sbyte)200 is -56.
         /// </summary>
-        public async Task WriteParams(int profileIdToRead)
+        public async Task WriteParams(int profileIdToWrite)
         {
             BGCProtocol.SBGC_cmd_read_params profile = new BGCProtocol.SBGC_cmd_read_params();
 
             // The argument, not Profole_ID, fills PROFILE_ID. CUR_Profile_ID is copied from its
             // property further down.
-            profile.PROFILE_ID = (byte)profileIdToRead;
+            profile.PROFILE_ID = (byte)profileIdToWrite;
 
             profile.ROLL_P = (byte)Roll_P;
             profile.ROLL_I = (byte)Roll_I;
