@@ -22,26 +22,26 @@ namespace SimpleBGCProtocol
         public void StartToScanBGC()
         {
             _BGCFound = false;
-            using (var str = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
             {
-                var i = 1;
+                var scan = 1;
                 while (true)
                 {
-                    var strArray = SerialPort.GetPortNames();
-                    using var collection = str.Get();
-                    var enumerable = collection.Cast<ManagementBaseObject>().ToList();
-                    var enumerable3 =
-                        strArray.Join(enumerable, n => n, p => p["DeviceID"].ToString(),
+                    var portNames = SerialPort.GetPortNames();
+                    using var collection = searcher.Get();
+                    var ports = collection.Cast<ManagementBaseObject>().ToList();
+                    var matches =
+                        portNames.Join(ports, n => n, p => p["DeviceID"].ToString(),
                             (n, p) => new {Name = n, Caption = p["Caption"].ToString()});
                     // When several ports share the caption prefix, only the first match is taken.
-                    var current = enumerable3.FirstOrDefault(p => p.Caption.StartsWith("Silicon Labs"));
-                    enumerable.ForEach(p => p.Dispose());
+                    var current = matches.FirstOrDefault(p => p.Caption.StartsWith("Silicon Labs"));
+                    ports.ForEach(p => p.Dispose());
                     if (current == null)
                     {
                         return;
                     }
 
-                    if (i != 1)
+                    if (scan != 1)
                     {
                         try
                         {
@@ -59,7 +59,7 @@ namespace SimpleBGCProtocol
                     }
 
                     Thread.Sleep(1000);
-                    i++;
+                    scan++;
                 }
             }
         }
