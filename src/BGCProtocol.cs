@@ -473,12 +473,12 @@ namespace SimpleBGCProtocol
             {
                 return default(T);
             }
-            var num = Marshal.AllocHGlobal(length);
-            T local;
+            var ptr = Marshal.AllocHGlobal(length);
+            T result;
             try
             {
-                Marshal.Copy(bytes, startIndex, num, length);
-                local = (T) Marshal.PtrToStructure(num, typeof (T));
+                Marshal.Copy(bytes, startIndex, ptr, length);
+                result = Marshal.PtrToStructure<T>(ptr);
             }
             catch (Exception e)
             {
@@ -489,9 +489,9 @@ namespace SimpleBGCProtocol
             finally
             {
                 // The block is freed even when copying or marshalling fails.
-                Marshal.FreeHGlobal(num);
+                Marshal.FreeHGlobal(ptr);
             }
-            return local;
+            return result;
         }
 
         /// <summary>
@@ -542,12 +542,12 @@ namespace SimpleBGCProtocol
         /// </summary>
         public static byte[] SubBytes(byte[] src, int begin, int count)
         {
-            var numArray = new byte[count];
+            var result = new byte[count];
             for (var i = begin; i < (begin + count); i++)
             {
-                numArray[i - begin] = src[i];
+                result[i - begin] = src[i];
             }
-            return numArray;
+            return result;
         }
     }
 }
